@@ -4,7 +4,7 @@ using System.Net.Sockets;
 
 namespace ExitGames.Client.Photon;
 
-public enum ConnectionProtocol { Udp = 0, Tcp = 1, WebSocket = 4, WebSocketSecure = 5 }
+public enum ConnectionProtocol { Udp = 0, Tcp = 1 }
 
 public enum StatusCode { TimeoutDisconnect = 1040, DisconnectByServerTimeout = 1041 }
 

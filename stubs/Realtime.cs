@@ -9,7 +9,7 @@ using Photon.Pun;
 
 namespace Photon.Realtime;
 
-public enum ServerConnection { MasterServer, GameServer, NameServer }
+public enum ServerConnection { MasterServer, GameServer }
 
 public enum ClientState { ConnectedToMasterServer, Joining, Joined, Disconnected }
 
