@@ -3,9 +3,7 @@ using BepInEx;
 using HarmonyLib;
 using Photon.Pun;
 using Photon.Realtime;
-using Photon.Voice;
 using Photon.Voice.PUN;
-using Photon.Voice.Unity;
 using UnityEngine;
 
 namespace ServerRepicker;
@@ -68,8 +66,7 @@ internal static class LossMonitor
         if (!IsHosting)
             return;
         pun = punServerIp ?? ServerEndpoint.Current(PhotonNetwork.NetworkingClient);
-        var connection = PunVoiceClient.ExistingInstance as VoiceConnection;
-        var client = connection?.Client as LoadBalancingTransport;
+        var client = PunVoiceClient.ExistingInstance?.Client;
         if (client != null && IsHostedVoice(client))
             voice = ReferenceEquals(client.CurrentRoom, voiceRoom) && voiceServerIp != null
                 ? voiceServerIp
@@ -98,7 +95,7 @@ internal static class LossMonitor
     private static void ClearVoiceRoom(Room room)
     {
         voiceRoom = room;
-        voiceServerIp = room == null ? null : ServerEndpoint.Current((PunVoiceClient.ExistingInstance as VoiceConnection)?.Client);
+        voiceServerIp = room == null ? null : ServerEndpoint.Current(PunVoiceClient.ExistingInstance?.Client);
         voiceActors.Clear();
         voiceInactiveAt.Clear();
         pendingVoiceAddress = null;
@@ -106,8 +103,7 @@ internal static class LossMonitor
 
     private static bool IsHostedVoice(LoadBalancingClient client)
     {
-        var connection = PunVoiceClient.ExistingInstance as VoiceConnection;
-        return ReferenceEquals(client, connection?.Client) && client.InRoom && client.CurrentRoom.Name == voiceRoomName;
+        return ReferenceEquals(client, PunVoiceClient.ExistingInstance?.Client) && client.InRoom && client.CurrentRoom.Name == voiceRoomName;
     }
 
     internal static void Tick()
@@ -135,7 +131,7 @@ internal static class LossMonitor
         lastFrame = now;
         if (voiceRoom == null)
             return;
-        var voice = (PunVoiceClient.ExistingInstance as VoiceConnection)?.Client as LoadBalancingTransport;
+        var voice = PunVoiceClient.ExistingInstance?.Client;
         if (voice == null || !voice.InRoom || !ReferenceEquals(voiceRoom, voice.CurrentRoom))
         {
             ClearVoiceRoom(null);

@@ -16,7 +16,7 @@ internal static class ServerEndpoint
         if (client == null || client.Server != ServerConnection.GameServer)
             return null;
 
-        var peer = (client.LoadBalancingPeer as PhotonPeer)?.peerBase;
+        var peer = client.LoadBalancingPeer?.peerBase;
         if (peer == null)
             return null;
         // An address given as an IP is returned without inspecting the socket.

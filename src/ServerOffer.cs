@@ -112,7 +112,7 @@ internal static class ServerOffer
         if (!avoided)
             return;
 
-        var protocol = ((PhotonPeer)item.Client.LoadBalancingPeer).UsedProtocol;
+        var protocol = item.Client.LoadBalancingPeer.UsedProtocol;
         // A rewrite needs UDP or TCP, a net.tcp scheme and an explicit port. Otherwise the whole
         // offer is avoided.
         if (replacement != null && protocol is ConnectionProtocol.Udp or ConnectionProtocol.Tcp &&
