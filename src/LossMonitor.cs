@@ -322,8 +322,7 @@ internal static class LossMonitor
                     CheckVoiceReturn(__instance, sender, now);
                     return;
                 case EventCode.Leave:
-                    Activity source;
-                    activities.TryGetValue(sender, out source);
+                    activities.TryGetValue(sender, out var source);
                     activities.Remove(sender);
                     // Judgement requires being past the resume time and no frame stall right now.
                     var healthy = now >= observationsResumeAt && now - lastFrame <= 2.0;
@@ -338,8 +337,7 @@ internal static class LossMonitor
                     }
 
                     // Only voice leaves whose IsInactive parameter is true go on.
-                    var intentional = __0[ParameterCode.IsInactive] as bool? == true;
-                    if (!intentional)
+                    if (__0[ParameterCode.IsInactive] as bool? != true)
                         return;
                     if (healthy && source != null && source.SilentJoin(now))
                         QueueVoiceDecision(__instance, now);
