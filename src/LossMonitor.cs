@@ -81,7 +81,7 @@ internal static class LossMonitor
         HostedSince = 0;
         voiceRoomName = null;
         punActors.Clear();
-        ClearVoiceRoom(null);
+        ResetVoiceRoom(null);
         // Negative infinity keeps the grace check in QueueVoiceDecision from blocking before any
         // PUN departure.
         lastPunDeparture = double.NegativeInfinity;
@@ -92,7 +92,7 @@ internal static class LossMonitor
     /// Passing a room captures its server address at that moment, and passing null clears it. All
     /// per-room voice state is discarded together.
     /// </summary>
-    private static void ClearVoiceRoom(Room room)
+    private static void ResetVoiceRoom(Room room)
     {
         voiceRoom = room;
         voiceServerIp = room == null ? null : ServerEndpoint.Current(PunVoiceClient.ExistingInstance?.Client);
@@ -134,7 +134,7 @@ internal static class LossMonitor
         var voice = PunVoiceClient.ExistingInstance?.Client;
         if (voice == null || !voice.InRoom || !ReferenceEquals(voiceRoom, voice.CurrentRoom))
         {
-            ClearVoiceRoom(null);
+            ResetVoiceRoom(null);
             return;
         }
 
@@ -299,7 +299,7 @@ internal static class LossMonitor
             // The first event from a different voice room resets voice state and captures that
             // room's address.
             if (!pun && !ReferenceEquals(voiceRoom, __instance.CurrentRoom))
-                ClearVoiceRoom(__instance.CurrentRoom);
+                ResetVoiceRoom(__instance.CurrentRoom);
 
             var sender = __0.Sender;
             if (sender <= 0 || sender == __instance.LocalPlayer.ActorNumber)
