@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading.Tasks;
 using ExitGames.Client.Photon;
 using Photon.Realtime;
 using UnityEngine;
@@ -32,9 +33,9 @@ internal static class ServerOffer
 
         // A bare host:port gets a net.tcp scheme so Uri can parse it. IP literals with no match,
         // unparseable addresses and an empty avoid list pass as not avoided.
-        if (!System.Uri.TryCreate(address.Contains("://") ? address : "net.tcp://" + address,
-                System.UriKind.Absolute, out var endpoint) ||
-            endpoint.HostNameType != System.UriHostNameType.Dns || !Plugin.Avoided.HasEntries())
+        if (!Uri.TryCreate(address.Contains("://") ? address : "net.tcp://" + address,
+                UriKind.Absolute, out var endpoint) ||
+            endpoint.HostNameType != UriHostNameType.Dns || !Plugin.Avoided.HasEntries())
             return false;
 
         var item = new Lookup
@@ -50,12 +51,12 @@ internal static class ServerOffer
         return null;
     }
 
-    private static async System.Threading.Tasks.Task<IPAddress[]> Resolve(string host)
+    private static async Task<IPAddress[]> Resolve(string host)
     {
         try
         {
             // The continuation need not run on the main thread; Tick polls IsCompleted.
-            return await System.Net.Dns.GetHostAddressesAsync(host).ConfigureAwait(false);
+            return await Dns.GetHostAddressesAsync(host).ConfigureAwait(false);
         }
         catch (SocketException)
         {
@@ -87,7 +88,7 @@ internal static class ServerOffer
                 continue;
             pending.RemoveAt(index);
             // Timed-out or faulted lookups are replayed without a check.
-            if (item.Addresses.Status == System.Threading.Tasks.TaskStatus.RanToCompletion)
+            if (item.Addresses.Status == TaskStatus.RanToCompletion)
                 CheckResolvedAddresses(item, item.Addresses.Result);
             // The finally clears delivering even when the handler throws.
             delivering = item;
@@ -128,8 +129,8 @@ internal static class ServerOffer
         internal LoadBalancingClient Client;
         internal EnterRoomParams Request;
         internal OperationResponse Response;
-        internal System.Uri Endpoint;
-        internal System.Threading.Tasks.Task<IPAddress[]> Addresses;
+        internal Uri Endpoint;
+        internal Task<IPAddress[]> Addresses;
         internal double Deadline;
         internal bool Avoid;
     }
