@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using BepInEx;
 using HarmonyLib;
 using Photon.Pun;
 using Photon.Realtime;
